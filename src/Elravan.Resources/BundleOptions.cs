@@ -1,0 +1,9 @@
+namespace Elravan.Resources
+{
+    public class BundleOptions
+    {
+        public bool KeepLoaded { get; set; }
+
+        public bool SpriteAtlas { get; set; }
+    }
+}
