@@ -236,19 +236,17 @@ namespace Elravan.Rambo.Resources.CDN
             {
                 CreateRequest(_retryTiming[_currentLoadingAttempt]);
                 Tracer.LogWarning(_currentLoadingAttempt + " fail download. retry after " + _retryTiming[_currentLoadingAttempt] + " seconds.", TagType.Network);
+                _currentLoadingAttempt++;
             }
             else
             {
                 Tracer.LogError(_currentLoadingAttempt + " fail download (" + Name + "). clear all resource handlers. " + requestLoader.Loader.ErrorCode, TagType.Network);
-                // Reset before the increment below, so the counter ends at 1, not 0, after a final
-                // failure.
+                // Reset so that the next round gets all its attempts, from the first delay.
                 _currentLoadingAttempt = 0;
                 SendNullForSubscribers();
                 ResourceStorage.Instance.BundleLoadingError(this);
                 UpdateProvider.Instance.UnSubscribeUpdate(LoadingBundle);
             }
-
-            _currentLoadingAttempt++;
         }
 
         private void SendNullForSubscribers()
