@@ -86,15 +86,15 @@ namespace Elravan.Network
             }
 
             UpdateProvider.Instance.UnSubscribeUpdate(Watch);
-            var fatal = WebRequest.Error != null ? null : !WebRequest.Md5Matches() ? "md5 mismatch" : ReadData() ? null : "the data is not a bundle";
-            if (WebRequest.Error == null && fatal == null)
+            var failure = WebRequest.Error ?? (!WebRequest.Md5Matches() ? "md5 mismatch" : ReadData() ? null : "the data is not a bundle");
+            if (failure == null)
             {
                 Complete?.Invoke(this);
                 return;
             }
 
-            ErrorCode = fatal == null ? LoaderErrorCode.Transfer : LoaderErrorCode.Fatal;
-            Tracer.LogWarning(_name + ": " + (fatal ?? WebRequest.Error), TagType.Network);
+            ErrorCode = WebRequest.Error != null ? LoaderErrorCode.Transfer : LoaderErrorCode.Fatal;
+            Tracer.LogWarning(_name + ": " + failure, TagType.Network);
             Error?.Invoke(this);
         }
     }
