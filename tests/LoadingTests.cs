@@ -60,6 +60,9 @@ namespace Elravan.Tests
             ResourceStorage.Instance.LoadBundle("models", loaded.Add, (name, value) => progress.Add(value));
             // The server holds it after 9 of its 19 bytes.
             TestCdn.Frames(() => progress.Contains(9f / 19));
+            // A second request mid-download is answered once the bundle arrives.
+            ResourceStorage.Instance.LoadBundle("models", loaded.Add, null);
+            TestCdn.Frames(0.1f);
             Assert.Empty(loaded);
             cdn.Release(1);
             TestCdn.Frames(() => loaded.Count == 1);

@@ -48,6 +48,7 @@ namespace Elravan.Rambo.Resources.CDN
             {
                 _taskQueue.Remove(_bundle);
                 _bundle = null;
+                _currentLoadingAttempt = 0;
                 return;
             }
 
@@ -110,7 +111,7 @@ namespace Elravan.Rambo.Resources.CDN
                 
                 UpdateProvider.Instance.SubscribeUpdate(LoadingBundle, false);
             }
-            else if (_onBundleLoaded != null)
+            else if (_bundle.Loader.AssetBundle != null && _onBundleLoaded != null)
             {
                 _onBundleLoaded(Name);
                 _onBundleLoaded = null;
@@ -121,6 +122,7 @@ namespace Elravan.Rambo.Resources.CDN
         {
             requestLoader.Complete -= LoaderOnComplete;
             requestLoader.Error -= LoaderOnError;
+            _currentLoadingAttempt = 0;
 
             // Sprite atlases copy every sprite into the cache up front, so the bundle can be
             // unloaded straight away.

@@ -77,7 +77,7 @@ namespace Elravan.Rambo.Resources.Remote
                 
                 UpdateProvider.Instance.SubscribeUpdate(LoadingBundle, false);
             }
-            else if (_onBundleLoaded != null)
+            else if (_bundle.AssetBundle != null && _onBundleLoaded != null)
             {
                 _onBundleLoaded(Name);
                 _onBundleLoaded = null;
