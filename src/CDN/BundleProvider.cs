@@ -31,11 +31,11 @@ namespace Elravan.Rambo.Resources.CDN
             var newBundleCollection = new Elravan.Resources.BundleCollection();
 
 		    var bundlesArray = JsonReader.Deserialize<Bundle[]>(_content.ToString());
-		    foreach (var rambo in bundlesArray)
+		    foreach (var bundle in bundlesArray)
 		    {
                 // Each bundle gets the same retry delay list; it is read, not copied.
-                rambo.Init(_path, taskQueue, _reloadTimeList);
-                newBundleCollection.Add(rambo);
+                bundle.Init(_path, taskQueue, _reloadTimeList);
+                newBundleCollection.Add(bundle);
 		    }
 
 		    return newBundleCollection;

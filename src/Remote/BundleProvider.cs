@@ -16,10 +16,10 @@ namespace Elravan.Rambo.Resources.Remote
 		    // The content is a JSON array of bundle descriptions; each is joined to the remote
 		    // path.
 		    var bundlesArray = JsonReader.Deserialize<Bundle[]>(_content.ToString());
-		    foreach (var rambo in bundlesArray)
+		    foreach (var bundle in bundlesArray)
 		    {
-                rambo.Init(_path);
-                newBundleCollection.Add(rambo);
+                bundle.Init(_path);
+                newBundleCollection.Add(bundle);
 		    }
 
 		    return newBundleCollection;
