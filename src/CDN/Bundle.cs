@@ -118,10 +118,10 @@ namespace Elravan.Rambo.Resources.CDN
             }
         }
 
-        private void LoaderOnComplete(LoadBundleTask requestLoader)
+        private void LoaderOnComplete(LoadBundleTask loadBundleTask)
         {
-            requestLoader.Complete -= LoaderOnComplete;
-            requestLoader.Error -= LoaderOnError;
+            loadBundleTask.Complete -= LoaderOnComplete;
+            loadBundleTask.Error -= LoaderOnError;
             _currentLoadingAttempt = 0;
 
             // Sprite atlases copy every sprite into the cache up front, so the bundle can be
@@ -222,19 +222,19 @@ namespace Elravan.Rambo.Resources.CDN
             return false;
         }
 
-        private void LoaderOnError(LoadBundleTask requestLoader)
+        private void LoaderOnError(LoadBundleTask loadBundleTask)
         {
-            requestLoader.Complete -= LoaderOnComplete;
-            requestLoader.Error -= LoaderOnError;
+            loadBundleTask.Complete -= LoaderOnComplete;
+            loadBundleTask.Error -= LoaderOnError;
 
             // Cleared first so CreateRequest builds a new task instead of taking the
             // already-loaded branch.
             _bundle = null;
-            _errorCode = (int) requestLoader.Loader.ErrorCode;
+            _errorCode = (int) loadBundleTask.Loader.ErrorCode;
 
             // Fatal errors skip retries; otherwise each attempt uses the next delay, e.g. delays
             // [1, 5] give three attempts in all.
-            if (_currentLoadingAttempt < _retryTiming.Count && requestLoader.Loader.ErrorCode != LoaderErrorCode.Fatal)
+            if (_currentLoadingAttempt < _retryTiming.Count && loadBundleTask.Loader.ErrorCode != LoaderErrorCode.Fatal)
             {
                 CreateRequest(_retryTiming[_currentLoadingAttempt]);
                 Tracer.LogWarning(_currentLoadingAttempt + " fail download. retry after " + _retryTiming[_currentLoadingAttempt] + " seconds.", TagType.Network);
@@ -242,7 +242,7 @@ namespace Elravan.Rambo.Resources.CDN
             }
             else
             {
-                Tracer.LogError(_currentLoadingAttempt + " fail download (" + Name + "). clear all resource handlers. " + requestLoader.Loader.ErrorCode, TagType.Network);
+                Tracer.LogError(_currentLoadingAttempt + " fail download (" + Name + "). clear all resource handlers. " + loadBundleTask.Loader.ErrorCode, TagType.Network);
                 // Reset so that the next round gets all its attempts, from the first delay.
                 _currentLoadingAttempt = 0;
                 SendNullForSubscribers();

@@ -46,7 +46,7 @@ namespace Elravan.Rambo.Resources.CDN
         /// <summary>
         /// Both handlers are detached on either outcome, so each task reports only once.
         /// </summary>
-        private void LoaderOnError(RequestLoader obj)
+        private void LoaderOnError(RequestLoader requestLoader)
         {
             Loader.Complete -= LoaderOnComplete;
             Loader.Error -= LoaderOnError;
@@ -56,7 +56,7 @@ namespace Elravan.Rambo.Resources.CDN
             }
         }
 
-        private void LoaderOnComplete(RequestLoader obj)
+        private void LoaderOnComplete(RequestLoader requestLoader)
         {
             Loader.Complete -= LoaderOnComplete;
             Loader.Error -= LoaderOnError;
